@@ -14,9 +14,12 @@ namespace AlneNex.SlimPasswords
 
 		}
 
+		/// <summary>
+		/// The name an item is made with is its title.
+		/// </summary>
 		public LaunchableItem(string name)
 		{
-
+			Title = name;
 		}
 
 		public bool Active

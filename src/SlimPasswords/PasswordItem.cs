@@ -17,6 +17,7 @@ namespace AlneNex.SlimPasswords
 				throw new ArgumentNullException("store");
 
 			m_store = store;
+			Created = DateTime.Now;
 		}
 
 		public PasswordItem(PasswordStore store, string name)
@@ -26,6 +27,7 @@ namespace AlneNex.SlimPasswords
 				throw new ArgumentNullException("store");
 
 			m_store = store;
+			Created = DateTime.Now;
 		}
 
 		public string Category
