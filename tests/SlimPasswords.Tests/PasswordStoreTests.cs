@@ -33,10 +33,7 @@ namespace AlneNex.SlimPasswords.Tests
 			AddItem(store, "Bank", "Savings").Active = false;
 			store.Save(m_file, "main");
 
-			PasswordStore loaded = new PasswordStore(m_file, "main");
-			loaded.Load(m_file, "main");
-
-			Assert.Equal(Describe(store), Describe(loaded));
+			AssertFileHolds(store);
 		}
 
 		[Fact]
@@ -83,9 +80,7 @@ namespace AlneNex.SlimPasswords.Tests
 				File.WriteAllBytes(m_file, output.ToArray());
 			}
 
-			PasswordStore loaded = new PasswordStore(m_file, "main");
-			loaded.Load(m_file, "main");
-			Assert.Equal(Describe(store), Describe(loaded));
+			AssertFileHolds(store);
 		}
 
 		[Fact]
@@ -146,8 +141,16 @@ namespace AlneNex.SlimPasswords.Tests
 		}
 
 		/// <summary>
-		/// Every field of every item, dates to the second as the file keeps them.
+		/// The file loads back under "main" as the store's items with every field, dates to the
+		/// second as the file keeps them.
 		/// </summary>
+		private void AssertFileHolds(PasswordStore store)
+		{
+			PasswordStore loaded = new PasswordStore(m_file, "main");
+			loaded.Load(m_file, "main");
+			Assert.Equal(Describe(store), Describe(loaded));
+		}
+
 		private static IEnumerable<string> Describe(PasswordStore store)
 		{
 			return store.Passwords.Select(delegate(PasswordItem item)
