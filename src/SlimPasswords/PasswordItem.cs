@@ -393,6 +393,7 @@ namespace AlneNex.SlimPasswords
 		{
 			LastModified = DateTime.Now;
 			m_name = null;
+			base.OnTitleChanged();
 		}
 
 

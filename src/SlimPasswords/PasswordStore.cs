@@ -127,7 +127,7 @@ namespace AlneNex.SlimPasswords
 		{
 			try
 			{
-				using (FileStream fileStream = new FileStream(fileName, FileMode.Open))
+				using (FileStream fileStream = new FileStream(fileName, FileMode.Open, FileAccess.Read))
 				{
 					using (AesStream aesStream = new AesStream(fileStream, password, 256, false))
 					{

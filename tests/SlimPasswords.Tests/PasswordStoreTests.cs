@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.IO.Compression;
@@ -33,7 +34,17 @@ namespace AlneNex.SlimPasswords.Tests
 			AddItem(store, "Bank", "Savings").Active = false;
 			store.Save(m_file, "main");
 
-			AssertFileHolds(store);
+			// A read-only file loads; root may write to any file, but not to an immutable one.
+			File.SetAttributes(m_file, FileAttributes.ReadOnly);
+			Chattr("+i");
+			try
+			{
+				AssertFileHolds(store);
+			}
+			finally
+			{
+				Chattr("-i");
+			}
 		}
 
 		[Fact]
@@ -117,12 +128,20 @@ namespace AlneNex.SlimPasswords.Tests
 			Assert.Equal("Mail : Gmail", item.Name);
 			Assert.InRange(item.Created, before, DateTime.Now);
 
+			bool titleChanged = false;
+			item.TitleChanged += delegate { titleChanged = true; };
+			item.Title = "Gmail";
+			Assert.False(titleChanged);
+			item.Title = "Inbox";
+			Assert.True(titleChanged);
+			Assert.Equal("Mail : Inbox", item.Name);
+
 			store.AddPasswordItem(item);
 			store.Save(m_file, "main");
 			store.Load(m_file, "main");
 
 			PasswordItem loaded = store.Passwords.Single();
-			Assert.Equal("Mail : Gmail", loaded.Name);
+			Assert.Equal("Mail : Inbox", loaded.Name);
 			Assert.InRange(loaded.Created, before.AddSeconds(-1), DateTime.Now);
 		}
 
@@ -159,6 +178,18 @@ namespace AlneNex.SlimPasswords.Tests
 					item.UrlAddress, item.Notes, item.Active, item.LastCommand,
 					item.Created.ToString(DateTimeFormatInfo.InvariantInfo), item.LastModified.ToString(DateTimeFormatInfo.InvariantInfo));
 			}).ToList();
+		}
+
+		/// <summary>
+		/// Sets or clears the immutable flag on the store file; where chattr is refused, as it is
+		/// to a user who is not root, the read-only attribute alone guards the file.
+		/// </summary>
+		private void Chattr(string flag)
+		{
+			using (Process chattr = Process.Start("chattr", new string[] { flag, m_file }))
+			{
+				chattr.WaitForExit();
+			}
 		}
 
 		private static IEnumerable<string> Ranking(PasswordStore store)
