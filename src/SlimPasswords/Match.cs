@@ -129,17 +129,17 @@ namespace AlneNex.SlimPasswords
 				ownStrength += 1;
 			}
 
-			int mostChildStrenth = 0;
+			int mostChildStrength = 0;
 			foreach (Match nextMatch in m_nextMatches)
 			{
 				int nextStrength = nextMatch.CalculateStrength(name, m_index);
-				if (nextStrength > mostChildStrenth)
+				if (nextStrength > mostChildStrength)
 				{
-					mostChildStrenth = nextStrength;
+					mostChildStrength = nextStrength;
 				}
 			}
 
-			return ownStrength + mostChildStrenth;
+			return ownStrength + mostChildStrength;
 		}
 
 		private int m_index;
