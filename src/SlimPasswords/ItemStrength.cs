@@ -86,12 +86,9 @@ namespace AlneNex.SlimPasswords
 		/// </summary>
 		public int CompareTo(ItemStrength other)
 		{
-			int thisStrength = this.m_strength;
-			int otherStrength = other.m_strength;
-			
-			if(thisStrength < otherStrength)
+			if(m_strength < other.m_strength)
 				return 1;
-			else if(thisStrength > otherStrength)
+			else if(m_strength > other.m_strength)
 				return -1;
 			else
 				return 0;
