@@ -1,6 +1,3 @@
-using System.Security.Cryptography;
-using System.Drawing.Imaging;
-
 namespace AlneNex.Utils
 {
 	/// <summary>
